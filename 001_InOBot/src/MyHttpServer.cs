@@ -411,7 +411,7 @@ namespace InOBot
                 case "black": val = 0; break;
                 case "white": val = 255; break;
                 case "yellow": val = 255; break;
-                case "orange": val = 255; break;
+                case "orange": val = 127; break;
                 case "purple": val = 0; break;
             }
             return (val);
