@@ -34,6 +34,7 @@ namespace InOBot
             this.bContinue.Location = new System.Drawing.Point(156, 60);
             this.bContinue.Name = "bContinue";
             this.bContinue.Size = new System.Drawing.Size(75, 25);
+            this.bContinue.TabIndex = 0;
             this.bContinue.Text = "Continue";
             // 
             // bQuit
@@ -43,6 +44,7 @@ namespace InOBot
             this.bQuit.Location = new System.Drawing.Point(237, 60);
             this.bQuit.Name = "bQuit";
             this.bQuit.Size = new System.Drawing.Size(75, 25);
+            this.bQuit.TabIndex = 1;
             this.bQuit.Text = "Quit";
             // 
             // Popup

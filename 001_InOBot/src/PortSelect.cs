@@ -48,6 +48,7 @@ namespace InOBot
             this.portList.Location = new System.Drawing.Point(12, 32);
             this.portList.Name = "portList";
             this.portList.Size = new System.Drawing.Size(260, 120);
+            this.portList.TabIndex = 0;
             this.portList.DoubleClick += new System.EventHandler(this.bOK_Click);
             // 
             // bOK
@@ -55,6 +56,7 @@ namespace InOBot
             this.bOK.Location = new System.Drawing.Point(197, 160);
             this.bOK.Name = "bOK";
             this.bOK.Size = new System.Drawing.Size(75, 25);
+            this.bOK.TabIndex = 1;
             this.bOK.Text = "OK";
             this.bOK.Click += new System.EventHandler(this.bOK_Click);
             // 
