@@ -21,7 +21,7 @@ namespace Tests
         public readonly List<byte> BoardGot = new List<byte>();
         public readonly Launcher Launcher;
         public readonly string TextBefore;
-        bool detected;
+        volatile bool detected;
 
         public DetectedLauncher()
         {
@@ -41,10 +41,12 @@ namespace Tests
             board.Join();
         }
 
-        // Answers 'T' to the probe byte 0x01, and keeps all that the board is sent.
+        // Answers 'T' to the probe byte 0x01, and keeps all that the board is sent until detection
+        // is done and nothing more comes.
         void playBoard()
         {
-            while (!detected)
+            Board.FarEnd.ReadTimeout = 500;
+            while (true)
             {
                 try
                 {
@@ -53,7 +55,11 @@ namespace Tests
                     if (b == 0x01)
                         Board.FarEnd.Write("T");
                 }
-                catch (TimeoutException) { }
+                catch (TimeoutException)
+                {
+                    if (detected)
+                        return;
+                }
             }
         }
 
