@@ -318,6 +318,7 @@ namespace ScratchLauncher
         {
             // Detection runs in Shown so the form is painted first. It runs on the UI thread, so
             // the window does not respond until both checks finish.
+            Application.DoEvents();
             checkController();
             // The colour images replace the defaults whatever the checks found.
             pbPad.Image = pbPadColour.Image;  
