@@ -3,9 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
-using InOBot;
 using Xunit;
 
 namespace Tests

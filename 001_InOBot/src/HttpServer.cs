@@ -117,7 +117,6 @@ namespace InOBot
     public abstract class HttpServer
     {
         protected int port;
-        TcpListener listener;
 
         public HttpServer(int port)
         {
@@ -127,7 +126,7 @@ namespace InOBot
         // Serves for ever: each connection is handled by its own HttpProcessor on its own thread.
         public void listen()
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             while (true)
             {

@@ -49,7 +49,6 @@ namespace InOBot
             this.portList.Name = "portList";
             this.portList.Size = new System.Drawing.Size(260, 120);
             this.portList.TabIndex = 0;
-            this.portList.DoubleClick += new System.EventHandler(this.bOK_Click);
             // 
             // bOK
             // 
