@@ -200,12 +200,12 @@ namespace InOBot
             {
                 return;
             }
-            if (port.BytesToRead > 0)
+            if (waitForBytes(1))
             {
                 val2 = (byte)port.ReadByte();
-                if (port.BytesToRead >= val2)
+                if (val2 < data.Length && waitForBytes(val2 + 1))
                 {
-                    while (port.BytesToRead > 0)
+                    while (count <= val2)
                     {
                         val = (byte)port.ReadByte();
                         if (count < data.Length)
@@ -221,6 +221,7 @@ namespace InOBot
                     {
                         var val1 = (int)checksum;
                         var val3 = (int)data[val2] - 1;
+                        return;
                     }
                     for (int i = 0; i < val2; i++)
                     {
@@ -229,6 +230,17 @@ namespace InOBot
                 }
             }
 
+        }
+
+        // Waits up to 100 ms for count bytes to have arrived from the robot.
+        static bool waitForBytes(int count)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(100);
+            while (port.BytesToRead < count && DateTime.Now < end)
+            {
+                Thread.Sleep(1);
+            }
+            return (port.BytesToRead >= count);
         }
 
         byte getChecksum(int count)

@@ -8,7 +8,8 @@ namespace InOBot
 {
     public class MyHttpServer : HttpServer
     {
-        byte[] buffer = new byte[100];
+        // Room for the longest frame: the start byte, the length, a 255-byte name and the checksum.
+        byte[] buffer = new byte[258];
         public MyHttpServer(int port)
             : base(port)
         {
@@ -83,6 +84,7 @@ namespace InOBot
             {
                 buffer[0] = System.Convert.ToByte('#');
                 buffer[1] = System.Convert.ToByte('C');
+                checkAndSend(2);
             }
             else if (strings[1].Equals("sName"))
             {
@@ -169,6 +171,7 @@ namespace InOBot
             else if (strings[1].Equals("ForwardM"))
             {
                 IoBotMain.MotionStarted = IoBotMain.MotionComplete = false;
+                p.writeSuccess("text/html");
                 p.outputStream.WriteLine("MComplete false\n");
                 sendCommand((byte)'M', (byte)'1', getSpeed(strings[2]), System.Convert.ToByte(strings[3]), System.Convert.ToByte(strings[3]));
             }
@@ -180,6 +183,7 @@ namespace InOBot
             else if (strings[1].Equals("SpinRightM"))
             {
                 IoBotMain.MotionStarted = IoBotMain.MotionComplete = false;
+                p.writeSuccess("text/html");
                 p.outputStream.WriteLine("MComplete false\n");
                 sendCommand((byte)'M', (byte)'3', getSpeed(strings[2]), 0, System.Convert.ToByte(strings[3]));
             }
