@@ -145,7 +145,7 @@ namespace Tests
             Run("xdotool", "key --window " + window + " " + string.Join(" ", keys));
         }
 
-        static string Run(string file, string arguments)
+        public static string Run(string file, string arguments)
         {
             Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
             string output = process.StandardOutput.ReadToEnd();

@@ -12,13 +12,15 @@ using Xunit;
 namespace Tests
 {
     // The Launcher shown once, detecting the devices while the test plays a Rainbow Matrix board on
-    // one cable, keeps a second silent and links a third as a Bluetooth port.
+    // one cable, keeps a second silent, links a third as a Bluetooth port and answers 'X' on a fourth.
     public class DetectedLauncher : IDisposable
     {
         public readonly Cable Board = new Cable("/dev/ttyACM42");
         public readonly Cable Silent = new Cable("/dev/ttyACM43");
         public readonly Cable Bluetooth = new Cable("/dev/rfcomm44");
-        public readonly List<byte> BoardGot = new List<byte>();
+        public readonly Cable Other = new Cable("/dev/ttyACM45");
+        public readonly List<byte> BoardGot = new List<byte>(), OtherGot = new List<byte>();
+        public string OtherHeldBy;
         public readonly Launcher Launcher;
         public readonly string TextBefore;
         volatile bool detected;
@@ -26,8 +28,10 @@ namespace Tests
         public DetectedLauncher()
         {
             Process.Start("ln", "-sf /dev/rfcomm44 /dev/ttyACM44").WaitForExit();
-            Thread board = new Thread(playBoard);
+            Thread board = new Thread(() => play(Board, "T", BoardGot));
             board.Start();
+            Thread other = new Thread(() => play(Other, "X", OtherGot));
+            other.Start();
             Launcher.matrixConnected = 0;
             Launcher = new Launcher();
             TextBefore = LauncherTests.Get<Label>(Launcher, "lb_Launcher").Text;
@@ -39,21 +43,28 @@ namespace Tests
             }
             detected = true;
             board.Join();
+            other.Join();
         }
 
-        // Answers 'T' to the probe byte 0x01, and keeps all that the board is sent until detection
-        // is done and nothing more comes.
-        void playBoard()
+        // Answers the probe byte 0x01, and keeps all that the cable is sent until detection is done
+        // and nothing more comes. Half a second after an answer other than 'T', notes what of this
+        // process still holds the cable's near end.
+        void play(Cable cable, string answer, List<byte> got)
         {
-            Board.FarEnd.ReadTimeout = 500;
+            cable.FarEnd.ReadTimeout = 500;
             while (true)
             {
                 try
                 {
-                    int b = Board.FarEnd.ReadByte();
-                    BoardGot.Add((byte)b);
+                    int b = cable.FarEnd.ReadByte();
+                    got.Add((byte)b);
                     if (b == 0x01)
-                        Board.FarEnd.Write("T");
+                        cable.FarEnd.Write(answer);
+                    if (b == 0x01 && answer != "T")
+                    {
+                        Thread.Sleep(500);
+                        OtherHeldBy = Host.Run("find", "-L /proc/" + Process.GetCurrentProcess().Id + "/fd -samefile " + cable.Near);
+                    }
                 }
                 catch (TimeoutException)
                 {
@@ -70,6 +81,7 @@ namespace Tests
             Board.Dispose();
             Silent.Dispose();
             Bluetooth.Dispose();
+            Other.Dispose();
         }
     }
 
@@ -109,10 +121,12 @@ namespace Tests
         }
 
         [Fact]
-        public void APortThatDoesNotAnswerIsPassedOverAndABluetoothPortIsNotProbed()
+        public void APortThatDoesNotAnswerTIsPassedOverAndClosedAndABluetoothPortIsNotProbed()
         {
             Assert.Equal(1, fixture.Silent.FarEnd.BytesToRead);
             Assert.Equal(0x01, fixture.Silent.FarEnd.ReadByte());
+            Assert.Equal(new byte[] { 0x01 }, fixture.OtherGot);
+            Assert.Equal("", fixture.OtherHeldBy);
             Assert.Equal(0, fixture.Bluetooth.FarEnd.BytesToRead);
             Assert.Equal(1, Launcher.matrixConnected);
         }

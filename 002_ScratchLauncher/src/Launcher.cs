@@ -467,6 +467,8 @@ namespace ScratchLauncher
 							  port_name = s;
 				              port_count++;
 							  }
+                        else
+                            port[port_count].Close();
                       	}
                       	catch (Exception K)
 						{
