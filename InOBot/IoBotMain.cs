@@ -1,10 +1,8 @@
 using System;
 using System.Windows.Forms;
 using System.Threading;
-using System.Runtime;
 using System.IO.Ports;
 using System.Diagnostics;
-using System.Management;
 
 namespace InOBot
 {
@@ -34,8 +32,8 @@ namespace InOBot
             Thread splash = null;
             Process currentProcess = Process.GetCurrentProcess();
             string exeFileName = currentProcess.MainModule.ModuleName;
-            Process[] pa = Process.GetProcesses();
-            foreach (Process p in pa)
+            Process[] processes = Process.GetProcesses();
+            foreach (Process p in processes)
             {
                 if (p.Id != currentProcess.Id)
                 {
@@ -138,9 +136,9 @@ namespace InOBot
                     myConsoleWriteLine("Started thread");
                     var startScratch = true;
                     myConsoleWriteLine("Starting Scratch");
-                    pa = Process.GetProcesses();
+                    processes = Process.GetProcesses();
 
-                    foreach (Process p in pa)
+                    foreach (Process p in processes)
                     {
                         try
                         {
@@ -187,7 +185,7 @@ namespace InOBot
             int count = 0;
 
             byte val = 0;
-            byte val2;
+            byte length;
             byte checksum = 94;
             byte[] data = new byte[40];
             while (port.BytesToRead > 0)
@@ -202,28 +200,25 @@ namespace InOBot
             }
             if (waitForBytes(1))
             {
-                val2 = (byte)port.ReadByte();
-                if (val2 < data.Length && waitForBytes(val2 + 1))
+                length = (byte)port.ReadByte();
+                if (length < data.Length && waitForBytes(length + 1))
                 {
-                    while (count <= val2)
+                    while (count <= length)
                     {
                         val = (byte)port.ReadByte();
                         if (count < data.Length)
                             data[count++] = val;
                     }
-                    for (int i = 0; i < val2; i++)
+                    for (int i = 0; i < length; i++)
                     {
                         checksum += data[i];
                     }
-                    checksum = (byte)(checksum & 0xFF);
                     checksum = (byte)(checksum ^ 0x66);
-                    if (checksum != data[val2])
+                    if (checksum != data[length])
                     {
-                        var val1 = (int)checksum;
-                        var val3 = (int)data[val2] - 1;
                         return;
                     }
-                    for (int i = 0; i < val2; i++)
+                    for (int i = 0; i < length; i++)
                     {
                         IoBotMain.inBuf[i] = data[i];
                     }
@@ -245,14 +240,14 @@ namespace InOBot
 
         byte getChecksum(int count)
         {
-            int val1 = 0;
+            int sum = 0;
             for (int i = 0; i < count; i++)
             {
-                val1 += inBuf[i];
+                sum += inBuf[i];
             }
-            val1 &= 0xFF;
-            val1 ^= 0x66;
-            return ((byte)val1);
+            sum &= 0xFF;
+            sum ^= 0x66;
+            return ((byte)sum);
         }
 
         static void DeviceOnDisConnected()

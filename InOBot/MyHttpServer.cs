@@ -1,7 +1,5 @@
 using System;
-using System.Windows.Forms;
 using System.Threading;
-using System.Runtime;
 using System.IO;
 
 namespace InOBot
@@ -22,8 +20,7 @@ namespace InOBot
 
         public override void handleGETRequest(HttpProcessor p)
         {
-            string http_url = p.http_url;
-            string[] strings = (http_url.Split('/'));
+            string[] strings = p.http_url.Split('/');
             if (strings[1] != "poll")
             {
                 myConsoleWriteLine(strings[1] + ":" + IoBotMain.MotionComplete.ToString());
@@ -33,10 +30,9 @@ namespace InOBot
                 p.writeSuccess("text/html");
                 if (IoBotMain.connected)
                 {
-                    int lightC = IoBotMain.inBuf[6] * 256 + IoBotMain.inBuf[7];
+                    int sound = IoBotMain.inBuf[6] * 256 + IoBotMain.inBuf[7];
                     int wheelL = IoBotMain.inBuf[9] * 256 + IoBotMain.inBuf[10];
                     int wheelR = IoBotMain.inBuf[11] * 256 + IoBotMain.inBuf[12];
-                    int btn = IoBotMain.inBuf[4];
 
                     if (IoBotMain.MotionStarted && (wheelL == 0) && (wheelR == 0))
                     {
@@ -55,8 +51,8 @@ namespace InOBot
                     p.outputStream.WriteLine("MComplete " + MC + "\n");
                     p.outputStream.WriteLine("Distance " + IoBotMain.inBuf[3].ToString() + "\n");
                     p.outputStream.WriteLine("Light " + IoBotMain.inBuf[1].ToString() + "\n");
-                    p.outputStream.WriteLine("Battery " + ((((double)IoBotMain.inBuf[13]) / 10.0).ToString()) + "V\n");
-                    p.outputStream.WriteLine("Sound " + lightC.ToString() + "\n");
+                    p.outputStream.WriteLine("Battery " + (IoBotMain.inBuf[13] / 10.0).ToString() + "V\n");
+                    p.outputStream.WriteLine("Sound " + sound.ToString() + "\n");
                     p.outputStream.WriteLine("IRADC " + IoBotMain.inBuf[8].ToString() + "\n");
                     p.outputStream.WriteLine("WheelLeft " + wheelL.ToString() + "\n");
                     p.outputStream.WriteLine("WheelRight " + wheelR.ToString() + "\n");
@@ -82,8 +78,8 @@ namespace InOBot
             }
             else if (strings[1].Equals("reset_all"))
             {
-                buffer[0] = System.Convert.ToByte('#');
-                buffer[1] = System.Convert.ToByte('C');
+                buffer[0] = (byte)'#';
+                buffer[1] = (byte)'C';
                 checkAndSend(2);
             }
             else if (strings[1].Equals("sName"))
@@ -112,7 +108,7 @@ namespace InOBot
                 byte R = getRed(strings[2]);
                 byte G = getGreen(strings[2]);
                 byte B = getBlue(strings[2]);
-                for (byte i = 0; i < 8; i++)
+                for (byte i = 0; i < id.Length; i++)
                 {
                     sendCommand((byte)'X', (byte)'3', id[i], R, G, B);
                 }
@@ -123,7 +119,7 @@ namespace InOBot
                 byte R = System.Convert.ToByte(strings[2]);
                 byte G = System.Convert.ToByte(strings[3]);
                 byte B = System.Convert.ToByte(strings[4]);
-                for (byte i = 0; i < 8; i++)
+                for (byte i = 0; i < id.Length; i++)
                 {
                     sendCommand((byte)'X', (byte)'3', id[i], R, G, B);
                 }
@@ -166,7 +162,7 @@ namespace InOBot
             else if (strings[1].Equals("SpinLeft"))
             {
                 IoBotMain.MotionStarted = IoBotMain.MotionComplete = false;
-                sendCommand((byte)'M', (byte)'3', constrain(System.Convert.ToByte(strings[2]), 0, 9), (byte)255, (byte)(-(System.Convert.ToInt16(strings[3]))));
+                sendCommand((byte)'M', (byte)'3', constrain(System.Convert.ToByte(strings[2]), 0, 9), 255, (byte)(-(System.Convert.ToInt16(strings[3]))));
             }
             else if (strings[1].Equals("ForwardM"))
             {
@@ -190,7 +186,7 @@ namespace InOBot
             else if (strings[1].Equals("SpinLeftM"))
             {
                 IoBotMain.MotionStarted = IoBotMain.MotionComplete = false;
-                sendCommand((byte)'M', (byte)'3', getSpeed(strings[2]), (byte)255, (byte)(-(System.Convert.ToInt16(strings[3]))));
+                sendCommand((byte)'M', (byte)'3', getSpeed(strings[2]), 255, (byte)(-(System.Convert.ToInt16(strings[3]))));
             }
             else if (strings[1].Equals("External"))
             {
@@ -206,7 +202,7 @@ namespace InOBot
             {
                 if (strings[2].Equals("Up"))
                 {
-                    sendCommand((byte)'Y', Convert.ToByte('0'));
+                    sendCommand((byte)'Y', (byte)'0');
                 }
                 else if (strings[2].Equals("Down"))
                 {
@@ -217,22 +213,22 @@ namespace InOBot
             else if (strings[1].Equals("Beacon"))
             {
                 if (strings[2].Equals("On"))
-                    sendCommand((byte)'Q', (byte)('0'));
+                    sendCommand((byte)'Q', (byte)'0');
                 else if (strings[2].Equals("Off"))
-                    sendCommand((byte)'Q', (byte)('1'));
+                    sendCommand((byte)'Q', (byte)'1');
             }
             else if (strings[1].Equals("nSound"))
                 sendCommand((byte)'Z', (byte)'1', System.Convert.ToByte(strings[2]));
             else if (strings[1].Equals("sWhite"))
             {
-                byte[] pwm = { (byte)0, (byte)1, (byte)2, (byte)3, (byte)5, (byte)8, (byte)12, (byte)18, (byte)28, (byte)42, (byte)64 };
+                byte[] pwm = { 0, 1, 2, 3, 5, 8, 12, 18, 28, 42, 64 };
                 byte val = pwm[constrain(System.Convert.ToByte(strings[3]), 0, 10)];
                 if (strings[2].Equals("Left"))
-                    sendCommand((byte)'W', (byte)1, val, 0);
+                    sendCommand((byte)'W', 1, val, 0);
                 else if (strings[2].Equals("Right"))
-                    sendCommand((byte)'W', (byte)2, 0, val);
+                    sendCommand((byte)'W', 2, 0, val);
                 else if (strings[2].Equals("Both"))
-                    sendCommand((byte)'W', (byte)3, val, val);
+                    sendCommand((byte)'W', 3, val, val);
             }
             else if (strings[1].Equals("Distance"))
                 sendCommand((byte)'G');
@@ -348,14 +344,14 @@ namespace InOBot
 
         byte getChecksum(int count)
         {
-            int val1 = 0;
+            int sum = 0;
             for (int i = 0; i < count; i++)
             {
-                val1 += buffer[i];
+                sum += buffer[i];
             }
-            val1 &= 0xFF;
-            val1 ^= 0x66;
-            return ((byte)val1);
+            sum &= 0xFF;
+            sum ^= 0x66;
+            return ((byte)sum);
         }
 
         public byte constrain(byte value, byte min, byte max)
