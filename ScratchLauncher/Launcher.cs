@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.ComponentModel;
-using System.Drawing;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -9,9 +7,6 @@ using System.Threading;
 using System.Management;
 
 using System.Windows.Forms;
-using System.Security.Cryptography;
-using System.Resources;
-using System.Net.Sockets;
 
 namespace ScratchLauncher
 {
@@ -336,21 +331,21 @@ namespace ScratchLauncher
         {
             // This is a single-instance check: another process with the same module name makes
             // this one exit. Processes whose MainModule cannot be read throw, and are skipped.
-            Process tmpController = Process.GetCurrentProcess(); 
-            string name1 = tmpController.MainModule.ModuleName;
+            Process currentProcess = Process.GetCurrentProcess(); 
+            string exeFileName = currentProcess.MainModule.ModuleName;
 			
-			Process[] PS = Process.GetProcesses();
+			Process[] processes = Process.GetProcesses();
 			myConsoleWriteLine("Checking for Controller");
- 			foreach (Process P in PS)
+ 			foreach (Process p in processes)
  			{
-	                if (P.Id != tmpController.Id)
+	                if (p.Id != currentProcess.Id)
                     {
                         try
                         {
-                            if (name1 == P.MainModule.ModuleName)
+                            if (exeFileName == p.MainModule.ModuleName)
                             {
                                 myConsoleWriteLine("Process already running");
-                                MessageBox.Show("Process already running", name1);
+                                MessageBox.Show("Process already running", exeFileName);
                                 System.Environment.Exit(0);
                             }
                         }
@@ -370,9 +365,9 @@ namespace ScratchLauncher
 				// If Connect throws, padConnected keeps its previous value.
 				padConnected = Device.Connect();
 			}
-			catch (Exception U) 
+			catch (Exception ex) 
 			{
-            	myConsoleWriteLine("Scratchpad exception: " + U.Message);
+            	myConsoleWriteLine("Scratchpad exception: " + ex.Message);
 			}
 			if(padConnected)
 			{
@@ -470,9 +465,9 @@ namespace ScratchLauncher
                         else
                             port[port_count].Close();
                       	}
-                      	catch (Exception K)
+                      	catch (Exception ex)
 						{
-							myConsoleWriteLine("Exception: " + K.Message); 
+							myConsoleWriteLine("Exception: " + ex.Message); 
 							// port_count is not advanced on failure, so the next candidate reuses
 							// this slot.
 							port[port_count].Close(); 
@@ -538,12 +533,11 @@ namespace ScratchLauncher
             String ScratchFile;
             int NumFile;
 
-            Process P1 = null, P2 = null, P5 = null;
+            Process controllerProcess = null, matrixProcess = null, botProcess = null;
 
-            Process P4 = null;
+            Process scratchProcess = null;
 
-            ScratchFile = "null.sb2";
-            string[] files = new string[12]{
+            string[] files = new string[]{
                 "null",
                 "c", "m", "c_m",
                 "ib", "c_ib", "m_ib", "c_m_ib",
@@ -562,24 +556,24 @@ namespace ScratchLauncher
          		try
             	{
             	    // The .sb2 file is opened through its Windows file association. If this
-            	    // throws, P4 stays null.
-            	    P4 = Process.Start(ScratchFile);
+            	    // throws, scratchProcess stays null.
+            	    scratchProcess = Process.Start(ScratchFile);
            		}		
-            	catch (Exception U)
+            	catch (Exception ex)
             	{
-            	    MessageBox.Show(U.Message, "Error starting Scratch");
+            	    MessageBox.Show(ex.Message, "Error starting Scratch");
            		}   
 
 	       if (cbPad.Checked)
             {
                 try
                 {
-                    P1 = new Process();
+                    controllerProcess = new Process();
                     // Helper names are relative, so they are looked up from the working directory.
                     // Each helper gets the argument "NoStart".
-                    P1.StartInfo.FileName = @"ScratchController.exe";
-                    P1.StartInfo.Arguments = "NoStart";
-                    P1.Start();
+                    controllerProcess.StartInfo.FileName = @"ScratchController.exe";
+                    controllerProcess.StartInfo.Arguments = "NoStart";
+                    controllerProcess.Start();
                 }
                 catch
                 {
@@ -591,10 +585,10 @@ namespace ScratchLauncher
             {
                 try
                 {
-                    P2 = new Process();
-                    P2.StartInfo.FileName = @"RainbowMatrix.exe";
-                    P2.StartInfo.Arguments = "NoStart";
-                    P2.Start();
+                    matrixProcess = new Process();
+                    matrixProcess.StartInfo.FileName = @"RainbowMatrix.exe";
+                    matrixProcess.StartInfo.Arguments = "NoStart";
+                    matrixProcess.Start();
                 }
                 catch
                 {
@@ -606,10 +600,10 @@ namespace ScratchLauncher
                 try
                 {
                     myConsoleWriteLine("About to start InO-Bot.exe");
-                    P5 = new Process();
-                    P5.StartInfo.FileName = @"InO-Bot.exe";
-                    P5.StartInfo.Arguments = "NoStart";
-                    P5.Start();
+                    botProcess = new Process();
+                    botProcess.StartInfo.FileName = @"InO-Bot.exe";
+                    botProcess.StartInfo.Arguments = "NoStart";
+                    botProcess.Start();
                 }
                 catch
                 {
@@ -618,9 +612,9 @@ namespace ScratchLauncher
             }
             try
             {
-                // This blocks the UI thread until Scratch closes. When P4 is null the call throws
-                // and is swallowed, so the helpers are closed straight away.
-                P4.WaitForExit();
+                // This blocks the UI thread until Scratch closes. When scratchProcess is null the
+                // call throws and is swallowed, so the helpers are closed straight away.
+                scratchProcess.WaitForExit();
             }
             catch { }
 
@@ -628,17 +622,17 @@ namespace ScratchLauncher
             {
                 // Helpers that were not chosen are null here. The exception is swallowed so that
                 // the remaining helpers still get closed.
-                P1.Kill();
+                controllerProcess.Kill();
             }
             catch { }
             try
             {
-                P2.Kill();
+                matrixProcess.Kill();
             }
             catch { }
             try
             {
-                P5.Kill();
+                botProcess.Kill();
             }
             catch { }
             try
